@@ -1,0 +1,7 @@
+using System.Windows.Forms;
+using System.Media;
+using System.Web.Script.Serialization;
+
+namespace Milezo
+{
+}
