@@ -51,6 +51,7 @@ namespace Milezo
                 if (!first && Array.IndexOf(args, "/novo") < 0) return;
                 Application.EnableVisualStyles();
                 Application.SetCompatibleTextRenderingDefault(false);
+                Fontes.Carregar();
                 Application.Run(new MainForm(Config.Load()));
             }
         }
