@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
@@ -171,12 +172,14 @@ namespace Milezo
         {
             avisoInicio = r.Erro ?? (r.Json == null ? "Não foi possível carregar as novidades." : null);
             slides = Lista<Slide>(r.Json, "Slides");
-            for (int i = 0; i < slides.Count; i++) { string link = Net.S(Net.A(r.Json, "Slides")[i], "Link"); slides[i].Acao = () => Program.Open(link); }
+            IList brutos = Net.A(r.Json, "Slides");
+            for (int i = 0; i < slides.Count; i++) { string link = Net.S(brutos[i], "Link"); slides[i].Acao = () => Program.Open(link); }
             noticias = Lista<NewsItem>(r.Json, "Noticias");
             eventos = Lista<EventItem>(r.Json, "Eventos");
+            brutos = Net.A(r.Json, "Eventos");
             for (int i = 0; i < eventos.Count; i++)
             {
-                string cor = Net.S(Net.A(r.Json, "Eventos")[i], "Cor");
+                string cor = Net.S(brutos[i], "Cor");
                 eventos[i].Color = cor.Length > 0 ? ColorTranslator.FromHtml(cor) : Gold;
                 eventos[i].At = Proximo(eventos[i].Time, DateTime.Now);
             }
