@@ -125,7 +125,7 @@ namespace Milezo
             }
             catch (Exception ex) { MessageBox.Show(this, "Não foi possível salvar: " + ex.Message); }
             // This runs even when the game options above failed to save, so the close preference
-            // is always stored in memory and in Launcher.ini.
+            // is always stored in memory, and in Launcher.ini unless writing it fails.
             cfg.CloseOnPlay = chkClose.Checked;
             SaveIni("FecharAoJogar", chkClose.Checked ? "1" : "0");
         }
@@ -144,7 +144,7 @@ namespace Milezo
                 if (!done) { lines.Add(key + "=" + value); }
                 File.WriteAllLines(ini, lines.ToArray(), Encoding.Default);
             }
-            catch { }
+            catch (Exception ex) { MessageBox.Show("Não foi possível salvar: " + ex.Message); }
         }
     }
 }

@@ -91,7 +91,7 @@ namespace Milezo
                         case "apiurl": c.ApiUrl = v; break;
                         case "executavel": if (v.Length > 0) c.Exe = v; break;
                         case "ip": if (v.Length > 0) c.Ip = v; break;
-                        case "porta": int.TryParse(v, out c.Port); break;
+                        case "porta": if (int.TryParse(v, out int porta)) c.Port = porta; break;
                         case "fecharaojogar": c.CloseOnPlay = v != "0"; break;
                         case "atualizacaoautomatica": c.AutoUpdate = v != "0"; break;
                     }
@@ -351,7 +351,8 @@ namespace Milezo
                 lock (gate) for (int i = 0; i < inFlight.Length; i++) done += inFlight[i];
                 double seg = Math.Max(0.5, sw.Elapsed.TotalSeconds);
                 double spd = done / seg;
-                string restante = spd > 1 ? TimeSpan.FromSeconds(Math.Max(0, needBytes - done) / spd).ToString("hh\\:mm\\:ss").TrimStart('0', ':') : "--:--";
+                TimeSpan falta = TimeSpan.FromSeconds(spd > 1 ? Math.Max(0, needBytes - done) / spd : 0);
+                string restante = spd > 1 ? (((int)falta.TotalHours).ToString("00") + falta.ToString("\\:mm\\:ss")).TrimStart('0', ':') : "--:--";
                 if (restante.Length < 4) restante = "0:" + restante.PadLeft(2, '0');
                 Status("Baixando " + lastName + "  (" + Math.Min(need.Count, doneFiles + 1) + " de " + need.Count + ")", Size(done) + " de " + Size(needBytes) + "  ·  " + Size((long)spd) + "/s  ·  " + restante, needBytes > 0 ? (double)done / needBytes : 1);
             };
@@ -414,6 +415,7 @@ namespace Milezo
             {
                 StringBuilder sb = new StringBuilder();
                 foreach (KeyValuePair<string, string> kv in d) sb.Append(kv.Key).Append('\t').Append(kv.Value).Append("\r\n");
+                if (File.Exists(cacheFile)) File.SetAttributes(cacheFile, FileAttributes.Normal);
                 File.WriteAllText(cacheFile, sb.ToString(), new UTF8Encoding(false));
                 File.SetAttributes(cacheFile, FileAttributes.Hidden);
             }

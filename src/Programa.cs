@@ -36,7 +36,7 @@ namespace Milezo
                     Stream res = Assembly.GetExecutingAssembly().GetManifestResourceStream(rec);
                     if (res == null) continue;
                     byte[] bytes = new byte[res.Length];
-                    res.Read(bytes, 0, bytes.Length);
+                    using (res) res.Read(bytes, 0, bytes.Length);
                     // The block is never freed here, because AddMemoryFont needs the font memory
                     // to stay valid for as long as the collection's families are used.
                     IntPtr ptr = Marshal.AllocCoTaskMem(bytes.Length);

@@ -82,6 +82,7 @@ public class LauncherTests : IDisposable
         Assert.Equal("http://127.0.0.1:9/patch/", c.UpdateUrl);
         Assert.Equal("http://127.0.0.1:9/api/launcher", c.ApiUrl);
         Assert.Equal(5555, c.Port);
+        Assert.Equal(44405, Ini("http://127.0.0.1:9/", "Porta=\r\n").Port);
         using (MainForm f = new MainForm(c))
         {
             Assert.Contains("Teste MU", f.Text);
