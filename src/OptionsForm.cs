@@ -69,7 +69,7 @@ namespace Milezo
             AcceptButton = ok; CancelButton = cancel;
 
             // This must run after every control exists, because it writes to all of them.
-            Load2();
+            LoadOptions();
         }
 
         private void Add(Control c) { Controls.Add(c); }
@@ -87,7 +87,7 @@ namespace Milezo
             Add(b); return b;
         }
 
-        private void Load2()
+        private void LoadOptions()
         {
             int r = GameOptions.Get("Resolution", 2);
             // A stored index outside the list falls back to entry 2.
