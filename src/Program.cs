@@ -137,7 +137,7 @@ namespace Milezo
         public static HttpWebRequest Req(string url)
         {
             HttpWebRequest r = (HttpWebRequest)WebRequest.Create(url);
-            r.UserAgent = "MilezoLauncher/3.1";
+            r.UserAgent = "MilezoLauncher/" + Program.Version;
             r.Timeout = 20000;
             r.ReadWriteTimeout = 60000;
             r.AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate;
