@@ -22,7 +22,7 @@ namespace Milezo
         {
             // Under Mono the installed families are looked up by name instead. A missing family
             // makes the constructor throw, which leaves its field null so Nova falls back.
-            if (Type.GetType("Mono.Runtime") != null)
+            if (Program.Mono)
             {
                 try { regular = new FontFamily("Roboto"); } catch { }
                 try { medium = new FontFamily("Roboto Medium"); } catch { }
