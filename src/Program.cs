@@ -508,7 +508,7 @@ namespace Milezo
     static class Sessao
     {
         static readonly byte[] Sal = Encoding.UTF8.GetBytes("MilezoMU-Launcher-3");
-        static string Arquivo { get { return Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData), "MilezoMU", "sessao.dat"); } }
+        static string Arquivo { get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "MilezoMU", "sessao.dat"); } }
 
         public static string Ler()
         {
