@@ -289,7 +289,7 @@ namespace Milezo
                 object trava = new object();
                 Exception erro = null;
                 Stopwatch relogio = Stopwatch.StartNew(), salvo = Stopwatch.StartNew();
-                ThreadStart trabalhador = new ThreadStart(delegate()
+                ThreadStart trabalhador = delegate
                 {
                     while (!Cancel && erro == null)
                     {
@@ -321,7 +321,7 @@ namespace Milezo
                         }
                         catch (Exception ex) { lock (trava) { if (erro == null) erro = ex; } }
                     }
-                });
+                };
                 int trabalhadores = Math.Max(2, Math.Min(4, Environment.ProcessorCount));
                 List<Thread> hashers = new List<Thread>();
                 for (int i = 0; i < Math.Min(trabalhadores, hashar.Count); i++)
