@@ -100,7 +100,7 @@ namespace Milezo
             chkSound.Checked = GameOptions.Get("SoundOnOff", 1) == 1;
             // Clamped to the trackbar's 0–10 range, because TrackBar.Value throws outside
             // Minimum..Maximum.
-            tbVol.Value = Math.Max(0, Math.Min(10, GameOptions.Get("VolumeLevel", 5)));
+            tbVol.Value = Math.Max(tbVol.Minimum, Math.Min(tbVol.Maximum, GameOptions.Get("VolumeLevel", 5)));
             // Set directly because ValueChanged does not fire when the loaded value equals the
             // current one, for example a stored 0, and the label would stay blank.
             lblVol.Text = (tbVol.Value * 10) + "%";
