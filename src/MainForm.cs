@@ -91,13 +91,13 @@ namespace Milezo
             {
                 lblStatus.Text = t; lblDetalhe.Text = d;
                 barra.Style = p < 0 ? ProgressBarStyle.Marquee : ProgressBarStyle.Continuous;
-                if (p >= 0) barra.Value = (int)(Math.Min(1, p) * 1000);
+                if (p >= 0) barra.Value = (int)(Math.Min(1, p) * barra.Maximum);
             });
             upd.Done = (ok, msg) => Ui(() =>
             {
                 lblStatus.Text = ok ? "Jogo atualizado. Bom jogo!" : "Falha na atualização: " + msg;
                 lblDetalhe.Text = ok ? msg : "Clique em Reparar para tentar de novo.";
-                barra.Style = ProgressBarStyle.Continuous; barra.Value = ok ? 1000 : 0;
+                barra.Style = ProgressBarStyle.Continuous; barra.Value = ok ? barra.Maximum : 0;
                 btnJogar.Enabled = ok; btnReparar.Enabled = true;
             });
             upd.SelfUpdate = fresh => Ui(() => TrocarLauncher(fresh));
