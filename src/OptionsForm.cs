@@ -63,9 +63,9 @@ namespace Milezo
             y += 14;
 
             Button ok = Btn("Salvar", new Point(212, y), true);
-            ok.Click += (x, y2) => { Save(); DialogResult = DialogResult.OK; Close(); };
+            ok.Click += (a, b) => { Save(); DialogResult = DialogResult.OK; Close(); };
             Button cancel = Btn("Cancelar", new Point(312, y), false);
-            cancel.Click += (x, y2) => { Close(); };
+            cancel.Click += (a, b) => { Close(); };
             AcceptButton = ok; CancelButton = cancel;
 
             // This must run after every control exists, because it writes to all of them.
